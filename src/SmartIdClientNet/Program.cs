@@ -1,0 +1,18 @@
+using System.Text;
+using CSPLibNET;
+using SmartIdClient;
+
+namespace SmartIdClientNet
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            /// legacy encoding support
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            
+            SimpleTest.Run();
+            RemoteContextTest.Run();
+        }
+    }
+}
