@@ -3,6 +3,20 @@ using System.Runtime.Serialization;
 
 namespace SmartIdClient
 {
+    internal enum ErrorCode
+    {
+        Ok,
+        RequestProcessing,
+        CrytographyError,
+        RequestNotFound,
+        DataValidationError,
+        InvalidQueryParameter,
+        AccessNotGranted,
+        CertificateNotFound,
+        PkivateKeyNotFound,
+        InvalidPrivateKeyPassword
+    }
+
     internal static class ErrorHelper
     {
         public static string ErrorMessage(this ErrorCode code)

@@ -21,8 +21,8 @@ namespace SmartIdClient
 
         public static void SignTest()
         {
-            var data = File.ReadAllBytes(@"..\..\..\UserData\doc.pdf");
-            const string fileCertSigner = @"..\..\..\UserData\010000000000000000000000000000000789cd5d.crt";
+            var data = File.ReadAllBytes(@"../../../UserData/doc.pdf");
+            const string fileCertSigner = @"../../../UserData/010000000000000000000000000000000789cd5d.crt";
             var cert = File.ReadAllBytes(fileCertSigner);
             var certInfo = CSP.GetCertificateInfo(cert);
 
@@ -56,15 +56,15 @@ namespace SmartIdClient
                 var signPkcs7 = CSP.GetSignedDataContent(signedData);
                 if (signPkcs7 != null)
                 {
-                    File.WriteAllBytes(@"..\..\..\UserData\signData.bin", signPkcs7);
+                    File.WriteAllBytes(@"../../../UserData/signData.bin", signPkcs7);
                 }
             }
         }
 
         public static void EncryptTest()
         {
-            var data = File.ReadAllBytes(@"..\..\..\UserData\doc.pdf");
-            const string fileCertRecipient = @"..\..\..\UserData\010000000000000000000000000000000789cd5c.crt";
+            var data = File.ReadAllBytes(@"../../../UserData/doc.pdf");
+            const string fileCertRecipient = @"../../../UserData/010000000000000000000000000000000789cd5c.crt";
             var certRecipient = File.ReadAllBytes(fileCertRecipient);
 
             Common.GetCert(out var certOriginator, out var privateKeyOriginator, out var passwordOriginator);
@@ -91,14 +91,14 @@ namespace SmartIdClient
             Common.DecryptDataSp(privateKeyOriginator, passwordOriginator, certRecipient, certOriginator, cadesResponse, out var decryptedData);
             if (decryptedData != null)
             {
-                File.WriteAllBytes(@"..\..\..\UserData\decryptData.pdf", decryptedData);
+                File.WriteAllBytes(@"../../../UserData/decryptData.pdf", decryptedData);
             }
         }
 
         public static void DecryptTest()
         {
-            var data = File.ReadAllBytes(@"..\..\..\UserData\doc.pdf");
-            const string fileCertRecipient = @"..\..\..\UserData\010000000000000000000000000000000789cd5c.crt";
+            var data = File.ReadAllBytes(@"../../../UserData/doc.pdf");
+            const string fileCertRecipient = @"../../../UserData/010000000000000000000000000000000789cd5c.crt";
             var certRecipient = File.ReadAllBytes(fileCertRecipient);
 
             Common.GetCert(out var certOriginator, out var privateKeyOriginator, out var passwordOriginator);
@@ -126,13 +126,13 @@ namespace SmartIdClient
             var decryptedData = rc.GetDecrypted(decryptedEnvelope);
             if (decryptedData != null)
             {
-                File.WriteAllBytes(@"..\..\..\UserData\decryptData2.pdf", decryptedData);
+                File.WriteAllBytes(@"../../../UserData/decryptData2.pdf", decryptedData);
             }
         }
 
         public static void OCSPTest()
         {
-            const string fileCert = @"..\..\..\UserData\010000000000000000000000000000000789cd5c.crt";
+            const string fileCert = @"../../../UserData/010000000000000000000000000000000789cd5c.crt";
             var cert = File.ReadAllBytes(fileCert);
             var rc = new RemoteContext(cert);
             var certs = new List<byte[]> { cert };
@@ -160,17 +160,17 @@ namespace SmartIdClient
                 client.SendData(ocspRequestPost, out var ocspResult);
                 if (ocspResult != null)
                 {
-                    File.WriteAllBytes(@"..\..\..\UserData\ocspResult.bin", ocspResult);
+                    File.WriteAllBytes(@"../../../UserData/ocspResult.bin", ocspResult);
                 }
             }
         }
 
         public static void MultiTest()
         {
-            var data = File.ReadAllBytes(@"..\..\..\UserData\doc.pdf");
-            const string fileCertSigner = @"..\..\..\UserData\010000000000000000000000000000000789cd5c.crt";
+            var data = File.ReadAllBytes(@"../../../UserData/doc.pdf");
+            const string fileCertSigner = @"../../../UserData/010000000000000000000000000000000789cd5c.crt";
             var certSigner = File.ReadAllBytes(fileCertSigner);
-            const string fileCertRecipient = @"..\..\..\UserData\010000000000000000000000000000000789cd5c.crt";
+            const string fileCertRecipient = @"../../../UserData/010000000000000000000000000000000789cd5c.crt";
             var certRecipient = File.ReadAllBytes(fileCertRecipient);
             var certInfo = CSP.GetCertificateInfo(certSigner);
             var rc = new RemoteContext(certSigner);
@@ -205,7 +205,7 @@ namespace SmartIdClient
                 var signPkcs7 = CSP.GetSignedDataContent(signedData);
                 if (signPkcs7 != null)
                 {
-                    File.WriteAllBytes(@"..\..\..\UserData\signData.bin", signPkcs7);
+                    File.WriteAllBytes(@"../../../UserData/signData.bin", signPkcs7);
                 }
             }
 
@@ -213,13 +213,13 @@ namespace SmartIdClient
             Common.DecryptDataSp(privateKeyOriginator, passwordOriginator, certRecipient, certOriginator, encryptResp, out var decryptedData);
             if (decryptedData != null)
             {
-                File.WriteAllBytes(@"..\..\..\UserData\decryptData.pdf", decryptedData);
+                File.WriteAllBytes(@"../../../UserData/decryptData.pdf", decryptedData);
             }
 
             var decryptResp = rc.GetDecrypted(decryptedEnvelope);
             if (decryptResp != null)
             {
-                File.WriteAllBytes(@"..\..\..\UserData\decryptData2.pdf", decryptResp);
+                File.WriteAllBytes(@"../../../UserData/decryptData2.pdf", decryptResp);
             }
         }
     }

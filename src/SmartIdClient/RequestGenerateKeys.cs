@@ -6,6 +6,23 @@ using Newtonsoft.Json.Converters;
 
 namespace SmartIdClient
 {
+  internal enum TenSigningScheme
+  {
+      DSTU4145_PB9
+  }
+
+  internal enum TenPublicKeyAlgorithm
+  {
+  }
+
+  internal enum TenKeyUsage
+  {
+  }
+
+  internal enum TenExtKeyUsage
+  {
+  }
+
   [Serializable]
   internal class RequestGenerateKeys : Request
   {

@@ -81,4 +81,54 @@ namespace SmartIdClient
             Command = Commands.DoOperationsResult;
         }
     }
+
+    [Serializable]
+    internal class ResponseDoOperationsResult : Response
+    {
+        public ResponseDoOperationsResult()
+        {
+        }
+
+        public ResponseDoOperationsResult(ErrorCode ec, string em = null)
+            : base(ec, em)
+        {
+        }
+
+        public ResponseDoOperationsResult(Response r)
+            : base(r)
+        {
+        }
+
+        public ResponseDoOperationsResult(DataError ex)
+            : base(ex)
+        {
+        }
+
+        public Dictionary<string, ResultSetSignature> SetSignatures { get; set; }
+        public Dictionary<string, ResultRemoteRequest> RemoteRequest { get; set; }
+    }
+
+    [Serializable]
+    internal class ResultSetSignature
+    {
+        public Dictionary<int, ResultSetSignatureData> SetSignaturesData { get; set; }
+    }
+
+    [Serializable]
+    internal class ResultSetSignatureData
+    {
+        public string Signature { get; set; }
+    }
+
+    [Serializable]
+    internal class ResultRemoteRequest
+    {
+        public Dictionary<int, ResultRemoteRequestData> RemoteRequestData { get; set; }
+    }
+
+    [Serializable]
+    internal class ResultRemoteRequestData
+    {
+        public string RemoteRequestResponse { get; set; }
+    }
 }

@@ -3,6 +3,16 @@ using System.Runtime.Serialization;
 
 namespace SmartIdClient
 {
+    internal enum Commands
+    {
+        ServerState,
+        GenerateKeys,
+        GenerateKeysResult,
+        GetEncryptCert,
+        DoOperations,
+        DoOperationsResult
+    }
+
     [Serializable]
     internal class Request
     {
