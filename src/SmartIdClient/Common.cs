@@ -163,7 +163,7 @@ namespace SmartIdClient
                         if (respData != null)
                         {
                             t = Encoding.UTF8.GetString(respData);
-                            ret = (ResponseDoOperations) JsonConvert.DeserializeObject(t, typeof(ResponseDoOperations));
+                            ret = JsonConvert.DeserializeObject<ResponseDoOperations>(t);
                         }
                     }
                 }
