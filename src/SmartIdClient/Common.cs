@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using CSPLibNET;
 using Newtonsoft.Json;
-using System.IO.Compression;
 using System.Text;
-using System.Net.Cache;
-using System.Net.Mime;
 
 namespace SmartIdClient
 {

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net.Mail;
-using System.Net.Mime;
 using System.Threading;
 using CSPLibNET;
 

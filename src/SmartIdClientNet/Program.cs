@@ -1,5 +1,4 @@
 using System.Text;
-using CSPLibNET;
 using SmartIdClient;
 
 namespace SmartIdClientNet
