@@ -13,13 +13,13 @@ namespace SmartIdClient
             return CSP.HashBlockData(data, null);
         }
 
-        public static void GetCert(out byte[] cert, out byte[] privatKey, out byte[] privateKeyPassword)
+        public static void GetCert(out byte[] cert, out byte[] privateKey, out byte[] privateKeyPassword)
         {
             privateKeyPassword = null;
 
             /* генерація нових ключів користувача і самопідписаної внутрішньої смарт-сертифікат */
             var ret1 = CSP.CreateSelfSignedCertificate(null, 0, privateKeyPassword);
-            privatKey = ret1.getContainer();
+            privateKey = ret1.getContainer();
             cert = ret1.getRequest();
         }
 
