@@ -72,9 +72,9 @@ namespace SmartIdClient
 
             var encryptedEnvelope = rc.RequestEncrypted(data, certs.ToArray(), null, -1, 0);
             var rcData = rc.GetRequest();
-            var sCadesRequestData = Convert.ToBase64String(rcData);
+            var sRequestData = Convert.ToBase64String(rcData);
             Common.PostCmd_RequestDoOperationsRemote("P12345678!", certInfo.subjectKeyIdentifier,
-                 sCadesRequestData, out var sresponse);
+                 sRequestData, out var sresponse);
             var result = new ResponseDoOperationsResult(ErrorCode.RequestProcessing);
 
             while (result.ErrorCode == ErrorCode.RequestProcessing)
@@ -85,8 +85,8 @@ namespace SmartIdClient
             }
             var encryptResp = Convert.FromBase64String(result.RemoteRequest[certInfo.subjectKeyIdentifier].RemoteRequestData[0].RemoteRequestResponse);
             rc.LoadResponse(encryptResp);
-            var cadesResponse = rc.GetEncrypted(encryptedEnvelope);
-            Common.DecryptDataSp(privateKeyOriginator, passwordOriginator, certRecipient, certOriginator, cadesResponse, out var decryptedData);
+            var encryptedData = rc.GetEncrypted(encryptedEnvelope);
+            Common.DecryptDataSp(privateKeyOriginator, passwordOriginator, certRecipient, certOriginator, encryptedData, out var decryptedData);
             if (decryptedData != null)
             {
                 File.WriteAllBytes(@"../../../UserData/decryptData.pdf", decryptedData);
@@ -108,9 +108,9 @@ namespace SmartIdClient
 
             var decryptedEnvelope = rc.RequestDecrypted(encryptedEnvelope, certOriginator, null);
             var rcData = rc.GetRequest();
-            var sCadesRequestData = Convert.ToBase64String(rcData);
+            var sRequestData = Convert.ToBase64String(rcData);
             Common.PostCmd_RequestDoOperationsRemote("P12345678!", certInfo.subjectKeyIdentifier,
-                 sCadesRequestData, out var sresponse);
+                 sRequestData, out var sresponse);
             var result = new ResponseDoOperationsResult(ErrorCode.RequestProcessing);
 
             while (result.ErrorCode == ErrorCode.RequestProcessing)
@@ -137,10 +137,10 @@ namespace SmartIdClient
 
             var ocspRequest = rc.RequestOCSPRequest(certs.ToArray());
             var smartIdRequest = rc.GetRequest();
-            var sCadesRequestData = Convert.ToBase64String(smartIdRequest);
+            var sRequestData = Convert.ToBase64String(smartIdRequest);
             var certInfo = CSP.GetCertificateInfo(cert);
             Common.PostCmd_RequestDoOperationsRemote("P12345678!", certInfo.subjectKeyIdentifier,
-                sCadesRequestData, out var sresponse);
+                sRequestData, out var sresponse);
             var result = new ResponseDoOperationsResult(ErrorCode.RequestProcessing);
 
             while (result.ErrorCode == ErrorCode.RequestProcessing)
@@ -182,9 +182,9 @@ namespace SmartIdClient
 
             var decryptedEnvelope = rc.RequestDecrypted(encryptedEnvelope1, certOriginator1, null);
             var rcData = rc.GetRequest();
-            var sCadesRequestData = Convert.ToBase64String(rcData);
+            var sRequestData = Convert.ToBase64String(rcData);
             Common.PostCmd_RequestDoOperationsRemote("P12345678!", certInfo.subjectKeyIdentifier,
-                 sCadesRequestData, out var sresponse);
+                 sRequestData, out var sresponse);
             var result = new ResponseDoOperationsResult(ErrorCode.RequestProcessing);
 
             while (result.ErrorCode == ErrorCode.RequestProcessing)
@@ -194,8 +194,8 @@ namespace SmartIdClient
                 Thread.Sleep(100);
             }
 
-            var cadesResponse = Convert.FromBase64String(result.RemoteRequest[certInfo.subjectKeyIdentifier].RemoteRequestData[0].RemoteRequestResponse);
-            rc.LoadResponse(cadesResponse);
+            var multiResponse = Convert.FromBase64String(result.RemoteRequest[certInfo.subjectKeyIdentifier].RemoteRequestData[0].RemoteRequestResponse);
+            rc.LoadResponse(multiResponse);
 
             var signedData = rc.GetCADES(cadesRequest).getBytes();
             if (CSP.VerifyData(signedData, certSigner))
